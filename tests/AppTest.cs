@@ -1,0 +1,67 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ThrowInPod.Tests
+{
+	// Each test starts ConfigForm as Program does, on a new ipoton.db beside the executable; 終了 ends it.
+	public class AppTest : IDisposable
+	{
+		protected static readonly string Lnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "iPotOn.lnk");
+		protected ConfigForm form;
+
+		public AppTest()
+		{
+			File.Delete(Path.GetDirectoryName(Application.ExecutablePath) + "/ipoton.db");
+			File.Delete(Lnk);
+			form = Start();
+		}
+
+		protected static ConfigForm Start()
+		{
+			var f = new ConfigForm();
+			f.Show();
+			return f;
+		}
+
+		public void Dispose()
+		{
+			Click("exitToolStripMenuItem1");
+			form.Dispose();
+		}
+
+		protected T Get<T>(string name)
+		{
+			return (T)typeof(ConfigForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+		}
+
+		protected void Click(string name)
+		{
+			var item = Get<object>(name);
+			if (item is ToolStripItem) ((ToolStripItem)item).PerformClick(); else ((Button)item).PerformClick();
+		}
+
+		protected static void Raise(Control control, string on, EventArgs e)
+		{
+			typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
+		}
+
+		protected static void Drop(Control control, string format, object data)
+		{
+			Raise(control, "OnDragDrop", new DragEventArgs(new DataObject(format, data), 0, 0, 0, DragDropEffects.All, DragDropEffects.All));
+		}
+
+		// One value from the database, through the program's own connection.
+		protected object Scalar(string sql)
+		{
+			var cmd = Get<SQLiteConnection>("cnn").CreateCommand();
+			cmd.CommandText = sql;
+			return cmd.ExecuteScalar();
+		}
+	}
+}
