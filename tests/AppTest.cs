@@ -1,6 +1,7 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -35,9 +36,27 @@ namespace ThrowInPod.Tests
 			form.Dispose();
 		}
 
+		protected static T Field<T>(object owner, string name)
+		{
+			return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+		}
+
 		protected T Get<T>(string name)
 		{
-			return (T)typeof(ConfigForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+			return Field<T>(form, name);
+		}
+
+		protected static AddPathForm Dialog()
+		{
+			return Application.OpenForms.OfType<AddPathForm>().Single();
+		}
+
+		// Types a path into the open AddPathForm and presses 登録.
+		protected static void Submit(string path)
+		{
+			var dialog = Dialog();
+			Field<TextBox>(dialog, "add_path").Text = path;
+			Field<Button>(dialog, "add_submit").PerformClick();
 		}
 
 		protected void Click(string name)

@@ -709,10 +709,10 @@ namespace ThrowInPod
 
 		private void ical_list_ItemCheck(object sender, ItemCheckEventArgs e)
 		{
-			string url = (string)ical_list.SelectedItem;
+			string url = (string)ical_list.Items[e.Index];
 			if (url != null)
 			{
-				var i = ical_list.SelectedIndex;
+				var i = e.Index;
 				var readable = new SQLiteParameter();
 				readable.ParameterName = "@1";
 				readable.Value = ical_list.GetItemChecked(i) ? 0 : 1;
@@ -758,10 +758,10 @@ namespace ThrowInPod
 
 		private void feed_list_ItemCheck(object sender, ItemCheckEventArgs e)
 		{
-			string url = (string)feed_list.SelectedItem;
+			string url = (string)feed_list.Items[e.Index];
 			if (url != null)
 			{
-				var i = feed_list.SelectedIndex;
+				var i = e.Index;
 				var readable = new SQLiteParameter();
 				readable.ParameterName = "@1";
 				readable.Value = feed_list.GetItemChecked(i) ? 0 : 1;

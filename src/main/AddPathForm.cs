@@ -82,8 +82,10 @@ namespace ThrowInPod
 				checkCmd.ExecuteNonQuery();
 				
 				int i = listbox.Items.IndexOf(listmod_selected_url);
+				bool check = listbox.GetItemChecked(i);
 				listbox.Items.RemoveAt(i);
 				listbox.Items.Insert(i, path);
+				listbox.SetItemChecked(i, check);
 				this.Close();
 			}
 		}
