@@ -712,10 +712,9 @@ namespace ThrowInPod
 			string url = (string)ical_list.Items[e.Index];
 			if (url != null)
 			{
-				var i = e.Index;
 				var readable = new SQLiteParameter();
 				readable.ParameterName = "@1";
-				readable.Value = ical_list.GetItemChecked(i) ? 0 : 1;
+				readable.Value = e.NewValue == CheckState.Checked ? 1 : 0;
 				var path = new SQLiteParameter();
 				path.ParameterName = "@2";
 				path.Value = url;
@@ -761,10 +760,9 @@ namespace ThrowInPod
 			string url = (string)feed_list.Items[e.Index];
 			if (url != null)
 			{
-				var i = e.Index;
 				var readable = new SQLiteParameter();
 				readable.ParameterName = "@1";
-				readable.Value = feed_list.GetItemChecked(i) ? 0 : 1;
+				readable.Value = e.NewValue == CheckState.Checked ? 1 : 0;
 				var path = new SQLiteParameter();
 				path.ParameterName = "@2";
 				path.Value = url;
