@@ -30,9 +30,9 @@ namespace ThrowInPod.Tests
 			return f;
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
-			Click("exitToolStripMenuItem1");
+			if (!form.IsDisposed) Click("exitToolStripMenuItem1");
 			form.Dispose();
 		}
 
@@ -65,9 +65,10 @@ namespace ThrowInPod.Tests
 			if (item is ToolStripItem) ((ToolStripItem)item).PerformClick(); else ((Button)item).PerformClick();
 		}
 
-		protected static void Raise(Control control, string on, EventArgs e)
+		// Raises an event the way the control itself does, where no public call exists.
+		protected static void Raise(object owner, string on, EventArgs e)
 		{
-			typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
+			owner.GetType().GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, new object[] { e });
 		}
 
 		protected static void Drop(Control control, string format, object data)

@@ -16,6 +16,7 @@ namespace ThrowInPod.Tests
 			Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM img_path WHERE readable = 0"));
 			Assert.Equal(new[] { 1, 1, 0, 0 }, new[] { icals.Items.Count, feeds.Items.Count, icals.CheckedItems.Count, feeds.CheckedItems.Count });
 			Assert.Equal(Application.ExecutablePath, File.ReadAllLines(Lnk)[0]);
+			Assert.True(Get<System.Timers.Timer>("fetch_timer").Enabled);
 
 			Drop(icals, DataFormats.Text, "stored.ics");
 			Dispose();
