@@ -103,11 +103,21 @@ namespace ThrowInPod.Tests
 			Assert.Equal("iPodが接続されていませんでした", tray.BalloonTipText);
 
 			tray.BalloonTipText = "";
+			Get<CheckedListBox>("ical_list").SetItemChecked(2, false);
 			Add("ical_list", url + "missing.ics");
 			Add("ical_list", url + "d.ics");
 			Sync("sync_ical", "sync_ical");
 			Assert.Equal(new[] { "a.ics", "missing.ics" }, asked);
 			Assert.Equal("", tray.BalloonTipText);
+			Assert.False(File.Exists(Path.Combine(dir, "i_potton_icalid_3.ics")));
+
+			files["missing.ics"] = "found";
+			Sync("sync_ical", "sync_ical");
+			Assert.Equal(new[] { "a.ics", "missing.ics", "d.ics" }, asked);
+			Assert.Equal("iPodが接続されていませんでした", tray.BalloonTipText);
+
+			Add("ical_list", "calendar.ics");
+			Sync("sync_ical", "sync_ical");
 		}
 
 		[Fact]
@@ -126,10 +136,21 @@ namespace ThrowInPod.Tests
 			files["page.html"] = "html";
 			foreach (var feed in new[] { "rss.xml", "atom.xml", "missing.xml", "after.xml" }) Add("feed_list", url + feed);
 
+			var untilMissing = new[] { "rss.xml", "a.png", "gone.jpg", "c.gif", "atom.xml", "b.jpg", "missing.xml" };
 			Sync("sync_feed", "sync_feed");
-			Assert.Equal(new[] { "rss.xml", "a.png", "gone.jpg", "c.gif", "atom.xml", "b.jpg", "missing.xml" }, asked);
+			Assert.Equal(untilMissing, asked);
 			Assert.Equal(new[] { "png", "gif", "jpg" }, new[] { "a.png", "c.gif", "b.jpg" }.Select(name => File.ReadAllText(Path.Combine(dir, name))));
 			Assert.True(Get<Button>("feed_add").Enabled && Get<CheckedListBox>("feed_list").Enabled);
+
+			files["missing.xml"] = "<rss>";
+			Sync("sync_feed", "sync_feed");
+			Assert.Equal(untilMissing, asked);
+
+			files["after.xml"] = "<rss></rss>";
+			Get<CheckedListBox>("feed_list").SetItemChecked(3, false);
+			Add("feed_list", "feed.xml");
+			Sync("sync_feed", "sync_feed");
+			Assert.Equal(untilMissing.Take(6).Append("after.xml"), asked);
 		}
 
 		[Fact]

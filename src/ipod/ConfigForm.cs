@@ -40,6 +40,7 @@ namespace ThrowInPod
 				ical_add.Enabled = false;
 				ical_list.Enabled = false;
 				sync_ical.Enabled = false;
+				dl_stop = false;
 
 				bool exists_ipod = false;
 
@@ -48,6 +49,10 @@ namespace ThrowInPod
 			
 				var dir = Path.GetTempPath() + @"\Calendars";
 				dir = Directory.CreateDirectory(dir).FullName;
+				foreach (var file in Directory.GetFiles(dir))
+				{
+					File.Delete(file);
+				}
 	
 				bool no_object = true;
 
@@ -74,7 +79,7 @@ namespace ThrowInPod
 							{
 								client.DownloadFile(new Uri(url), path);
 							}
-							catch (WebException)
+							catch (Exception e) when (e is WebException || e is UriFormatException)
 							{
 								dl_stop = true;
 								break;
@@ -134,6 +139,7 @@ namespace ThrowInPod
 				feed_list.Enabled = false;
 				feed_add.Enabled = false;
 				sync_feed.Enabled = false;
+				dl_stop = false;
 
 				var saveDir =
 					System.Environment.GetFolderPath(Environment.SpecialFolder.MyPictures) + @"\ipoton_img\";
@@ -161,7 +167,7 @@ namespace ThrowInPod
 							{
 								xml.Load(url);
 							}
-							catch (WebException)
+							catch (Exception e) when (e is WebException || e is XmlException || e is IOException)
 							{
 								feed_list.Enabled = true;
 								feed_add.Enabled = true;
