@@ -32,7 +32,7 @@ namespace ThrowInPod.Tests
 
 		public virtual void Dispose()
 		{
-			if (!form.IsDisposed) Click("exitToolStripMenuItem1");
+			if (!form.IsDisposed) Click("exitToolStripMenuItem");
 			form.Dispose();
 		}
 

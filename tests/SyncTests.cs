@@ -160,7 +160,7 @@ namespace ThrowInPod.Tests
 			files["rss.xml"] = "<rss><channel></channel></rss>";
 			Add("ical_list", url + "a.ics");
 			Add("feed_list", url + "rss.xml");
-			foreach (var press in new[] { "button_sync", "exitToolStripMenuItem" })
+			foreach (var press in new[] { "button_sync", "syncToolStripMenuItem" })
 			{
 				Sync(press, "sync_ical", "sync_feed");
 				Assert.Equal(new[] { "a.ics", "rss.xml" }, asked.OrderBy(name => name));

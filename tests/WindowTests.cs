@@ -20,7 +20,7 @@ namespace ThrowInPod.Tests
 			Raise(Get<NotifyIcon>("app_tray"), "OnDoubleClick", EventArgs.Empty);
 			Assert.True(form.Visible);
 
-			Click("exitToolStripMenuItem1");
+			Click("exitToolStripMenuItem");
 			Assert.True(form.IsDisposed);
 			Assert.Equal(ConnectionState.Closed, Get<SQLiteConnection>("cnn").State);
 			Assert.False(Get<System.Timers.Timer>("fetch_timer").Enabled);

@@ -21,8 +21,8 @@ namespace ThrowInPod
 		private System.Windows.Forms.Label label_ical;
 		private System.Windows.Forms.Label label_feed;
 		private System.Windows.Forms.ToolStripMenuItem configToolStripMenuItem;
+		private System.Windows.Forms.ToolStripMenuItem syncToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
-		private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem1;
 		private System.Windows.Forms.CheckedListBox ical_list;
 		private System.Windows.Forms.CheckedListBox feed_list;
 		private System.Windows.Forms.Button ical_add;
@@ -266,8 +266,8 @@ namespace ThrowInPod
 			this.app_tray = new System.Windows.Forms.NotifyIcon(this.components);
 			this.contextMenuStrip = new System.Windows.Forms.ContextMenuStrip(this.components);
 			this.configToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+			this.syncToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-			this.exitToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
 			this.button_sync = new System.Windows.Forms.Button();
 			this.button_ok = new System.Windows.Forms.Button();
 			this.label_ical = new System.Windows.Forms.Label();
@@ -294,8 +294,8 @@ namespace ThrowInPod
 			// 
 			this.contextMenuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
 			this.configToolStripMenuItem,
-			this.exitToolStripMenuItem,
-			this.exitToolStripMenuItem1});
+			this.syncToolStripMenuItem,
+			this.exitToolStripMenuItem});
 			this.contextMenuStrip.Name = "contextMenuStrip";
 			this.contextMenuStrip.Size = new System.Drawing.Size(101, 70);
 			// 
@@ -306,19 +306,19 @@ namespace ThrowInPod
 			this.configToolStripMenuItem.Text = "設定";
 			this.configToolStripMenuItem.Click += new System.EventHandler(this.configToolStripMenuItem_Click);
 			// 
+			// syncToolStripMenuItem
+			// 
+			this.syncToolStripMenuItem.Name = "syncToolStripMenuItem";
+			this.syncToolStripMenuItem.Size = new System.Drawing.Size(100, 22);
+			this.syncToolStripMenuItem.Text = "同期";
+			this.syncToolStripMenuItem.Click += new System.EventHandler(this.syncToolStripMenuItem_Click);
+			// 
 			// exitToolStripMenuItem
 			// 
 			this.exitToolStripMenuItem.Name = "exitToolStripMenuItem";
 			this.exitToolStripMenuItem.Size = new System.Drawing.Size(100, 22);
-			this.exitToolStripMenuItem.Text = "同期";
+			this.exitToolStripMenuItem.Text = "終了";
 			this.exitToolStripMenuItem.Click += new System.EventHandler(this.exitToolStripMenuItem_Click);
-			// 
-			// exitToolStripMenuItem1
-			// 
-			this.exitToolStripMenuItem1.Name = "exitToolStripMenuItem1";
-			this.exitToolStripMenuItem1.Size = new System.Drawing.Size(100, 22);
-			this.exitToolStripMenuItem1.Text = "終了";
-			this.exitToolStripMenuItem1.Click += new System.EventHandler(this.exitToolStripMenuItem1_Click);
 			// 
 			// button_sync
 			// 
@@ -646,7 +646,7 @@ namespace ThrowInPod
 		}
 
 		// 終了ボタンが押された時
-		private void exitToolStripMenuItem1_Click(object sender, EventArgs e)
+		private void exitToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 			is_exit = true;
 			cnn.Close();
@@ -708,7 +708,7 @@ namespace ThrowInPod
 			e.Effect = DragDropEffects.All;
 		}
 
-		private void exitToolStripMenuItem_Click(object sender, EventArgs e)
+		private void syncToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 			AllSync(new object(), null);
 		}
