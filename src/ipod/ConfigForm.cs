@@ -44,8 +44,8 @@ namespace ThrowInPod
 
 				bool exists_ipod = false;
 
-				PodSearch seach = new PodSearch();
-				var exists = seach.exists_iPod();
+				PodSearch search = new PodSearch();
+				var exists = search.exists_iPod();
 			
 				var dir = Path.GetTempPath() + @"\Calendars";
 				dir = Directory.CreateDirectory(dir).FullName;
@@ -57,18 +57,18 @@ namespace ThrowInPod
 				bool no_object = true;
 
 				var client = new WebClient();
-				using (var cmd2 = cnn.CreateCommand())
+				using (var cmd = cnn.CreateCommand())
 				{
-					cmd2.CommandText = "SELECT id, path FROM ical_path WHERE readable = 1";
-					cmd2.Prepare();
-					using (var reader2 = cmd2.ExecuteReader())
+					cmd.CommandText = "SELECT id, path FROM ical_path WHERE readable = 1";
+					cmd.Prepare();
+					using (var reader = cmd.ExecuteReader())
 					{
-						while (reader2.Read())
+						while (reader.Read())
 						{
 							no_object = false;
 
-							var path = dir + @"\i_potton_icalid_" + reader2[0].ToString() + ".ics";
-							var url = reader2[1].ToString();
+							var path = dir + @"\i_potton_icalid_" + reader[0].ToString() + ".ics";
+							var url = reader[1].ToString();
 
 							if (File.Exists(url)) // if the url of path points at a local file
 							{
@@ -211,8 +211,8 @@ namespace ThrowInPod
 
 						if (!dl_stop)
 						{
-							var seach = new PodSearch();
-							var exists = seach.exists_iPod();
+							var search = new PodSearch();
+							var exists = search.exists_iPod();
 							bool exists_ipod = exists.Count > 0;
 
 							if (exists_ipod)
@@ -528,11 +528,11 @@ namespace ThrowInPod
 
 			cmd.CommandText = @"SELECT * FROM img_path";
 			cmd.Prepare();
-			using (var cal_reader = cmd.ExecuteReader())
+			using (var feed_reader = cmd.ExecuteReader())
 			{
-				while (cal_reader.Read())
+				while (feed_reader.Read())
 				{
-					feed_list.Items.Add(cal_reader[2], bool.Parse(cal_reader[1].ToString()));
+					feed_list.Items.Add(feed_reader[2], bool.Parse(feed_reader[1].ToString()));
 				}
 			}
 
@@ -671,10 +671,10 @@ namespace ThrowInPod
 				var path = new SQLiteParameter();
 				path.ParameterName = "@1";
 				path.Value = item;
-				var cnt_cmd = cnn.CreateCommand();
-				cnt_cmd.CommandText = @"DELETE FROM ical_path WHERE path = @1";
-				cnt_cmd.Parameters.Add(path);
-				cnt_cmd.ExecuteNonQuery();
+				var del_cmd = cnn.CreateCommand();
+				del_cmd.CommandText = @"DELETE FROM ical_path WHERE path = @1";
+				del_cmd.Parameters.Add(path);
+				del_cmd.ExecuteNonQuery();
 
 				ical_list.Items.Remove(item);
 			}
@@ -688,10 +688,10 @@ namespace ThrowInPod
 				var path = new SQLiteParameter();
 				path.ParameterName = "@1";
 				path.Value = item;
-				var cnt_cmd = cnn.CreateCommand();
-				cnt_cmd.CommandText = @"DELETE FROM img_path WHERE path = @1";
-				cnt_cmd.Parameters.Add(path);
-				cnt_cmd.ExecuteNonQuery();
+				var del_cmd = cnn.CreateCommand();
+				del_cmd.CommandText = @"DELETE FROM img_path WHERE path = @1";
+				del_cmd.Parameters.Add(path);
+				del_cmd.ExecuteNonQuery();
 
 				feed_list.Items.Remove(item);
 			}
