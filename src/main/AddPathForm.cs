@@ -126,7 +126,7 @@ namespace ThrowInPod
 			listbox.Parent.Enabled = true;
 		}
 
-		void TextBox1KeyUp(object sender, KeyEventArgs e)
+		void Add_pathKeyUp(object sender, KeyEventArgs e)
 		{
 			//キーが押し上げられた時に発生するイベント
 			if (e.KeyCode.Equals(Keys.Enter)) {
@@ -178,7 +178,7 @@ namespace ThrowInPod
 			this.add_path.Size = new System.Drawing.Size(305, 19);
 			this.add_path.TabIndex = 1;
 			this.add_path.DragDrop += new DragEventHandler(this.Add_pathDragDrop);
-			this.add_path.KeyUp += new KeyEventHandler(this.TextBox1KeyUp);
+			this.add_path.KeyUp += new KeyEventHandler(this.Add_pathKeyUp);
 			this.add_path.DragEnter += new DragEventHandler(this.Add_pathDragEnter);
 			// 
 			// AddPathForm
