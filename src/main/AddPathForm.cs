@@ -33,7 +33,6 @@ namespace ThrowInPod
 			//実行
 			string path = add_path.Text;
 			
-			cnn.CreateCommand();
 			SQLiteParameter param = new SQLiteParameter();
 			param.ParameterName = "@1";
 			param.Value = path;
